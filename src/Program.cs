@@ -152,8 +152,8 @@ namespace CASLExec
                 if (exitValue == enReturnCode.enone && objWSD is DateTime)
                 {
                     caslDate = convertDateFromCASL4_0((DateTime)objWSD);
-                    // The file is written only on a successful DateTime read; the exit code does
-                    // not reflect whether writing succeeded.
+                    // The file is written only on a successful DateTime read; a failed write
+                    // throws and returns efailure.
                     writeCASLDateToFile(caslDate);
                 }
 
@@ -182,7 +182,7 @@ namespace CASLExec
             catch
             {
                 // Fallback when the shared library is missing or throws; the date file is then
-                // written directly.
+                // written directly, and its errors are passed to the caller.
                 writeAllFiles(fileLocations, date);
             }
         }
@@ -213,7 +213,7 @@ namespace CASLExec
                 {
                     string p = fLocations[i].ToString();
                     // Each file is overwritten with only the date text. The first failing path
-                    // ends the loop silently, leaving later paths unwritten.
+                    // ends the loop and its error is passed to the caller.
                     writerSW = new StreamWriter(p);
                     writerSW.Write(date);
                     writerSW.Close();
@@ -221,6 +221,7 @@ namespace CASLExec
             }
             catch
             {
+                throw;
             }
         }
 
@@ -234,6 +235,7 @@ namespace CASLExec
             {
                 RegistryKey savedKey = Registry.LocalMachine.CreateSubKey(@"Software\" + set64BitPath() + @"MellaDor\CASLExec");
                 savedKey.SetValue("Invalid", wsdDate);
+                savedKey.Close();
             }
             catch
             {

@@ -59,9 +59,12 @@ namespace CASLExec.Tests
             {
                 File.Copy(Path.Combine(buildFolder, file), Path.Combine(exeFolder, file));
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(dateFile));
 
             Assert.Equal(0, run("2", "20240105"));
+            Assert.Equal(1, run("1"));
+            Assert.False(File.Exists(dateFile));
+
+            Directory.CreateDirectory(Path.GetDirectoryName(dateFile));
             Assert.Equal(0, run("1"));
             Assert.Equal("20240105", File.ReadAllText(dateFile));
         }
