@@ -211,10 +211,9 @@ namespace CASLExec
             {
                 for (int i = 0; i < fLocations.Length; i++)
                 {
-                    string p = fLocations[i].ToString();
                     // Each file is overwritten with only the date text. The first failing path
                     // ends the loop and its error is passed to the caller.
-                    writerSW = new StreamWriter(p);
+                    writerSW = new StreamWriter(fLocations[i]);
                     writerSW.Write(date);
                     writerSW.Close();
                 }
