@@ -232,7 +232,7 @@ namespace CASLExec
         {
             try
             {
-                RegistryKey savedKey = Registry.LocalMachine.CreateSubKey(@"Software\" + set64BitPath() + @"MellaDor\CASLExec");
+                RegistryKey savedKey = Registry.LocalMachine.CreateSubKey(@"Software\" + get64BitPath() + @"MellaDor\CASLExec");
                 savedKey.SetValue("Invalid", wsdDate);
                 savedKey.Close();
             }
@@ -241,7 +241,7 @@ namespace CASLExec
             }
         }
 
-        private static string set64BitPath()
+        private static string get64BitPath()
         {
             try
             {
