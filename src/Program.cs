@@ -207,20 +207,13 @@ namespace CASLExec
         {
             StreamWriter writerSW = null;
 
-            try
+            for (int i = 0; i < fLocations.Length; i++)
             {
-                for (int i = 0; i < fLocations.Length; i++)
-                {
-                    // Each file is overwritten with only the date text. The first failing path
-                    // ends the loop and its error is passed to the caller.
-                    writerSW = new StreamWriter(fLocations[i]);
-                    writerSW.Write(date);
-                    writerSW.Close();
-                }
-            }
-            catch
-            {
-                throw;
+                // Each file is overwritten with only the date text. The first failing path
+                // ends the loop and its error is passed to the caller.
+                writerSW = new StreamWriter(fLocations[i]);
+                writerSW.Write(date);
+                writerSW.Close();
             }
         }
 
